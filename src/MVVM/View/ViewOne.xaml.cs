@@ -154,8 +154,8 @@ namespace LVTN.MVVM.View
                     ImagePanel.Height = bmi.Height / scale;
                 }
 
-                // Boxes from the previous image are taken off the canvas, but stay in rectangles,
-                // tags and the list view.
+                // A new image starts a fresh set of boxes: the previous ones are taken off the
+                // canvas and out of rectangles, tags and the list view.
                 if (rectangles is not null && rectangles.Any())
                 {
                     foreach (Rectangle rectangle in rectangles)
@@ -163,6 +163,11 @@ namespace LVTN.MVVM.View
                         ImageCanvas.Children.Remove(rectangle as UIElement);
                     }
                 }
+                rectangles.Clear();
+                tags.Clear();
+                lvListData.Clear();
+                lvData.ItemsSource = null;
+                lvData.ItemsSource = lvListData;
             }
         }
 
@@ -350,14 +355,15 @@ namespace LVTN.MVVM.View
             // 300x150 so it shows at 1.5 times.
             int width = (int)(Zoom.Width / ratio);
             int height = (int)(Zoom.Height / ratio);
-            int upperLimitX = (int)(bmi.Width - width);
-            int upperLimitY = (int)(bmi.Height - height);
+            int upperLimitX = (int)(bmi.Width - width / 2);
+            int upperLimitY = (int)(bmi.Height - height / 2);
             // Converts the canvas position into bitmap pixels by the same scale used to fit the
             // image.
             int xProp = (int)(m.X * scale);
             int yProp = (int)(m.Y * scale);
-            // The centre is clamped so the crop stays inside the bitmap on the left and top, since
-            // half the crop is 100 by 50; CroppedBitmap throws for a rectangle outside the source.
+            // The centre is clamped to half the crop, 100 by 50, from each edge, so the crop reaches
+            // every edge and stays inside the bitmap; CroppedBitmap throws for a rectangle outside
+            // the source.
             int xProp1 = (xProp <= 100) ? 100 : (xProp >= upperLimitX) ? upperLimitX : xProp;
             int yProp1 = (yProp <= 50) ? 50 : (yProp >= upperLimitY) ? upperLimitY : yProp;
             int propX = xProp1 - width / 2;
