@@ -173,7 +173,7 @@ namespace LVTN.MVVM.View
 
         private void ConvertPDFToImage(string fileName, string name)
         {
-            var cmdProcess = new Process
+            using var cmdProcess = new Process
             {
                 StartInfo =
                     {
@@ -355,12 +355,13 @@ namespace LVTN.MVVM.View
             // 300x150 so it shows at 1.5 times.
             int width = (int)(Zoom.Width / ratio);
             int height = (int)(Zoom.Height / ratio);
-            int upperLimitX = (int)(bmi.Width - width / 2);
-            int upperLimitY = (int)(bmi.Height - height / 2);
-            // Converts the canvas position into bitmap pixels by the same scale used to fit the
-            // image.
-            int xProp = (int)(m.X * scale);
-            int yProp = (int)(m.Y * scale);
+            int upperLimitX = bmi.PixelWidth - width / 2;
+            int upperLimitY = bmi.PixelHeight - height / 2;
+            // Converts the canvas position into bitmap pixels: the scale used to fit the image
+            // gives device-independent units, and PixelWidth / Width turns those into pixels, so
+            // an image marked with a dpi other than 96 is cropped where the cursor is.
+            int xProp = (int)(m.X * scale * bmi.PixelWidth / bmi.Width);
+            int yProp = (int)(m.Y * scale * bmi.PixelHeight / bmi.Height);
             // The centre is clamped to half the crop, 100 by 50, from each edge, so the crop reaches
             // every edge and stays inside the bitmap; CroppedBitmap throws for a rectangle outside
             // the source.
