@@ -19,10 +19,10 @@ namespace LVTN
         public MainWindow()
         {
             InitializeComponent();
-            string wd = Path.Combine(Directory.GetCurrentDirectory(), "images");
-            if (Directory.Exists(wd))
+            string imageDir = Path.Combine(Directory.GetCurrentDirectory(), "images");
+            if (Directory.Exists(imageDir))
             {
-                DirectoryInfo di = new DirectoryInfo(wd);
+                DirectoryInfo di = new DirectoryInfo(imageDir);
                 foreach (FileInfo file in di.EnumerateFiles())
                 {
                     file.Delete();
@@ -30,7 +30,7 @@ namespace LVTN
             }
             else
             {
-                Directory.CreateDirectory(wd);
+                Directory.CreateDirectory(imageDir);
             }
         }
 
