@@ -160,7 +160,7 @@ namespace LVTN.MVVM.View
                 {
                     foreach (Rectangle rectangle in rectangles)
                     {
-                        ImageCanvas.Children.Remove(rectangle as UIElement);
+                        ImageCanvas.Children.Remove(rectangle);
                     }
                 }
                 rectangles.Clear();
