@@ -137,7 +137,7 @@ namespace LVTN.MVVM.View
 
                     // Scale fits the image inside the 425x550 canvas keeping its aspect ratio; a
                     // 1700x2200 page gives max(4, 4) = 4 and is shown at 425x550.
-                    scale = Math.Max(bmi.Width / 425, bmi.Height / 550);
+                    scale = Math.Max(bmi.Width / ImageCanvas.Width, bmi.Height / ImageCanvas.Height);
 
                     ImagePanel.Width = bmi.Width / scale;
                     ImagePanel.Height = bmi.Height / scale;
@@ -148,7 +148,7 @@ namespace LVTN.MVVM.View
 
                     ImagePanel.Source = bmi;
 
-                    scale = Math.Max(bmi.Width / 425, bmi.Height / 550);
+                    scale = Math.Max(bmi.Width / ImageCanvas.Width, bmi.Height / ImageCanvas.Height);
 
                     ImagePanel.Width = bmi.Width / scale;
                     ImagePanel.Height = bmi.Height / scale;
