@@ -360,16 +360,16 @@ namespace LVTN.MVVM.View
             // Converts the canvas position into bitmap pixels: the scale used to fit the image
             // gives device-independent units, and PixelWidth / Width turns those into pixels, so
             // an image marked with a dpi other than 96 is cropped where the cursor is.
-            int xProp = (int)(m.X * scale * bmi.PixelWidth / bmi.Width);
-            int yProp = (int)(m.Y * scale * bmi.PixelHeight / bmi.Height);
+            int pixelX = (int)(m.X * scale * bmi.PixelWidth / bmi.Width);
+            int pixelY = (int)(m.Y * scale * bmi.PixelHeight / bmi.Height);
             // The centre is clamped to half the crop, 100 by 50, from each edge, so the crop reaches
             // every edge and stays inside the bitmap; CroppedBitmap throws for a rectangle outside
             // the source.
-            int xProp1 = (xProp <= 100) ? 100 : (xProp >= upperLimitX) ? upperLimitX : xProp;
-            int yProp1 = (yProp <= 50) ? 50 : (yProp >= upperLimitY) ? upperLimitY : yProp;
-            int propX = xProp1 - width / 2;
-            int propY = yProp1 - height / 2;
-            var cb = new CroppedBitmap(bmi, new Int32Rect(propX, propY, width, height));
+            int centerX = (pixelX <= 100) ? 100 : (pixelX >= upperLimitX) ? upperLimitX : pixelX;
+            int centerY = (pixelY <= 50) ? 50 : (pixelY >= upperLimitY) ? upperLimitY : pixelY;
+            int cropX = centerX - width / 2;
+            int cropY = centerY - height / 2;
+            var cb = new CroppedBitmap(bmi, new Int32Rect(cropX, cropY, width, height));
             Zoom.Source = cb;
         }
     }
