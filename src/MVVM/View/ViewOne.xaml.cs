@@ -369,8 +369,7 @@ namespace LVTN.MVVM.View
             int centerY = (pixelY <= 50) ? 50 : (pixelY >= upperLimitY) ? upperLimitY : pixelY;
             int cropX = centerX - width / 2;
             int cropY = centerY - height / 2;
-            var cb = new CroppedBitmap(bmi, new Int32Rect(cropX, cropY, width, height));
-            Zoom.Source = cb;
+            Zoom.Source = new CroppedBitmap(bmi, new Int32Rect(cropX, cropY, width, height));
         }
     }
 }
